@@ -9,12 +9,6 @@ using Tuffy.Core.Saves;
 
 namespace TuffyPC;
 
-public struct PatchOptions
-{
-    public Enhancements Enhancements;
-    public bool FixedStep;
-}
-
 /// <summary>
 /// Rewrites the shipped app.exe to run on a PC: reference-set framework names, strip sandbox path prefixes
 /// and bake the user's enhanced-mode settings into a patched copy at launch. The game's own strong name is

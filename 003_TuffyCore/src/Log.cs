@@ -8,6 +8,9 @@ public static class Log
     private static readonly object Gate = new();
     private static StreamWriter? file;
     private static bool stdout = true;
+    /// <summary>The console as it was first met, so lines still reach it when the game's own
+    /// console output is turned into log lines.</summary>
+    private static readonly TextWriter Console0 = Console.Out;
 
     public static void Start(string name, bool toStdout)
     {
@@ -39,7 +42,7 @@ public static class Log
         lock (Gate)
         {
             file?.WriteLine(line);
-            if (stdout || file == null) Console.WriteLine(line);
+            if (stdout || file == null) Console0.WriteLine(line);
         }
     }
 
