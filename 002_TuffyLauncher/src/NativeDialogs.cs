@@ -151,3 +151,23 @@ internal static partial class NativeDialogs
         void Compare(IShellItem other, uint hint, out int order);
     }
 }
+
+internal static partial class NativeDialogs
+{
+    /// <summary>
+    /// CLSID_FileOpenDialog. Creating it needs Windows' COM; elsewhere it throws, and Dialogs
+    /// reports null.
+    /// </summary>
+    [ComImport, Guid("DC1C5A9C-E88A-4dde-A5A1-60F82A20AEF7")]
+    private class FileOpenDialogCom
+    {
+    }
+
+    /// <summary>
+    /// CLSID_FileSaveDialog.
+    /// </summary>
+    [ComImport, Guid("C0B4E2F3-BA21-4773-8DBA-335EC946EB8B")]
+    private class FileSaveDialogCom
+    {
+    }
+}

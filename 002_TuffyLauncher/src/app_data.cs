@@ -986,8 +986,8 @@ namespace TuffyLauncher
                 ui.OnOk?.Invoke();
             }
             // Drawn once onto the canvas and once more in the native pass set up below.
-            map.Draw(ui, view, input, now, focused, native: false);
-            MapNative(() => map.Draw(ui, view, input, now, focused, native: false));
+            map.Draw(ui, view, input, now, focused, full: false);
+            MapNative(() => map.Draw(ui, view, input, now, focused, full: false));
         }
 
         // the full-size map fills the screen above the prompts band
@@ -1025,7 +1025,7 @@ namespace TuffyLauncher
             }
             void Em()
             {
-                map.Draw(ui, view, input, now, true, native: true);
+                map.Draw(ui, view, input, now, true, full: true);
                 // the prompts band under the map
                 Gfx.Fill(new Rect(0, view.Bottom, 960, 544 - view.Bottom), Pal.Band);
                 Gfx.Fill(new Rect(0, view.Bottom, 960, 2), Pal.Pink);

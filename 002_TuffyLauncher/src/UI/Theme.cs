@@ -1,5 +1,4 @@
 using Tuffy.Core;
-using Tex = Tuffy.Core.Tex;
 namespace TuffyLauncher.UI;
 
 /// <summary>
@@ -56,7 +55,7 @@ public sealed class Theme : IDisposable
 
     private void LoadReal(string a)
     {
-        this.Font = new Font(File.ReadAllBytes(P(a, "fonts", "Munro.ttf")), "Munro", synthBold: true);
+        this.Font = new Font(File.ReadAllBytes(P(a, "fonts", "Munro.ttf")), "Munro", pixelFont: true);
         Title = Gfx.LoadPngFile(P(a, "pictures", "title.png"));
         TuffySheet = Gfx.LoadPngFile(P(a, "pictures", "newsTuff", "tuffySheet.png"));
         BoneSmall = Gfx.LoadPngFile(P(a, "UI", "littleBone.png"));
@@ -214,7 +213,7 @@ public sealed class Theme : IDisposable
         var embedded = Path.Combine(Paths.ExeDir, "fonts", "Munro.ttf");
         if (File.Exists(embedded))
         {
-            this.Font = new Font(File.ReadAllBytes(embedded), "Munro", synthBold: true);
+            this.Font = new Font(File.ReadAllBytes(embedded), "Munro", pixelFont: true);
             return;
         }
         var dir = Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
@@ -223,7 +222,7 @@ public sealed class Theme : IDisposable
             var p = Path.Combine(dir, f);
             if (File.Exists(p))
             {
-                this.Font = new Font(File.ReadAllBytes(p), Path.GetFileNameWithoutExtension(f), synthBold: false);
+                this.Font = new Font(File.ReadAllBytes(p), Path.GetFileNameWithoutExtension(f), pixelFont: false);
                 break;
             }
         }

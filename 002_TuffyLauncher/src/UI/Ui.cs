@@ -214,7 +214,8 @@ public sealed class Ui
 
     // --- text --------------------------------------------------------------
 
-    public void Label(string text, float x, float y, int size, Color c, Align a = Align.Left, float boxW = 0, bool outline = true)
+    public void Label(string text, float x, float y, int size, Color c, Align a = Align.Left, float boxW = 0, bool outline = true,
+        bool bold = false, bool shadow = false)
     {
         float w = F.Measure(text, size);
         // An overflow is reported only when a box width is given and the text exceeds it by more
@@ -228,13 +229,16 @@ public sealed class Ui
             case Align.Right: lx = x + boxW - w; break;
             default: lx = x; break;
         }
+        // A drop shadow sets text apart from busy art; bold is the same text drawn again a pixel
+        // to the right.
+        if (shadow) F.Draw(text, lx + 1, y + 1, size, Color.Black.WithAlpha(0.8f));
         if (outline && T.Real)
         {
             // Text of size 30 and above gets a 2 px outline.
             F.DrawOutlined(text, lx, y, size, c, Color.Black.WithAlpha(0.9f), size >= 30 ? 2 : 1);
-            return;
         }
-        F.Draw(text, lx, y, size, c);
+        else F.Draw(text, lx, y, size, c);
+        if (bold) F.Draw(text, lx + 1, y, size, c);
     }
 
     public float TextBlock(Rect r, string text, int size, Color c, Align a = Align.Left)
