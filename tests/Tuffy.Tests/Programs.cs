@@ -31,7 +31,10 @@ public static class Programs
 
     public static (int Code, string Out) Run(string program, IEnumerable<string> args, Dictionary<string, string>? env = null, int seconds = 60)
     {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        // Without a display the launcher gets a virtual one.
+        var xvfb = program == "TuffyLauncher" && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"));
+        var psi = new ProcessStartInfo(xvfb ? "xvfb-run" : "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        if (xvfb) foreach (var a in new[] { "-a", "dotnet" }) psi.ArgumentList.Add(a);
         psi.ArgumentList.Add(Path.Combine(Bin, program + ".dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
         foreach (var (k, v) in env ?? new()) psi.Environment[k] = v;

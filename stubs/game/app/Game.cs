@@ -229,6 +229,21 @@ public class TuffLevel : Scene
     public int FlashAge = -1;
 
     private const float Block = 48;
+    private static readonly string[] Art =
+    {
+        "/Application/assets/pictures/title.png", "/Application/assets/pictures/loadingNoTuffy.png",
+        "/Application/assets/pictures/boss.png", "/Application/assets/pictures/stickers/block.png",
+        "/Application/assets/pictures/newsTuff/tuffySheet.png", "/Application/assets/pictures/newsTuff/catGridBig.png",
+        "/Application/assets/pictures/newsTuff/catFly.png", "/Application/assets/pictures/newsTuff/collectibone.png",
+        "/Application/assets/pictures/newsTuff/bg3.png", "/Application/assets/pictures/newsTuff/bg1.png",
+        "/Application/assets/pictures/tilesets/grass/deathBlock1x1.png", "/Application/assets/pictures/tilesets/grass/spring2x1.png",
+        "/Application/assets/pictures/tilesets/grass/block1x1.png", "/Application/assets/pictures/tilesets/grass/groundGrass3x1.png",
+        "/Application/assets/pictures/tilesets/grass/groundGrass3x2.png", "/Application/assets/UI/littleBone.png",
+        "/Application/assets/UI/bone.png", "/Application/assets/UI/star.png", "/Application/assets/UI/buttonPlay.png",
+        "/Application/assets/UI/buttonBack.png", "/Application/assets/UI/buttonMusicOn.png", "/Application/assets/UI/buttonMusicOff.png",
+        "/Application/assets/UI/buttonSoundOn.png", "/Application/assets/UI/buttonSoundOff.png",
+        "/Application/assets/UI/buttonTrophy.png", "/Application/assets/UI/buttonPause.png",
+    };
     /// <summary>The route: where to go, and what is met there.</summary>
     private readonly List<(Vector2 To, object? What)> route = new();
     private readonly Stopwatch clock;
@@ -263,6 +278,9 @@ public class TuffLevel : Scene
         route.AddRange(bones.Skip(bones.Count / 2).Select(b => (b, (object?)"bone")));
         route.Add((new Vector2(V(goal, "P").X, GoalY), "goal"));
 
+        // There is no renderer to hand the art to: the level only checks that it is there.
+        var missing = Art.Count(a => !File.Exists(a));
+        if (missing > 0) AppMain.Log($"{missing} of {Art.Length} pictures missing");
         Deaths = DataManager.DeserializeObject("/Documents/deathCount.dat") as DeathCount ?? new DeathCount();
         Stats = DataManager.DeserializeObject("/Documents/stats.dat") as GameStats ?? new GameStats();
         tuffy.gameObject.Position = playerStartPosition;
