@@ -74,9 +74,12 @@ public static class DumpScanner
     {
         try
         {
-            if (File.Exists(p))
-                return p.EndsWith(".pkg", StringComparison.OrdinalIgnoreCase)
-                       || p.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && ZipAppRoot(p) != null;
+            if (p.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && File.Exists(p))
+            {
+                using var z = ZipFile.OpenRead(p);
+                return ZipAppRoot(z) != null;
+            }
+            if (File.Exists(p)) return p.EndsWith(".pkg", StringComparison.OrdinalIgnoreCase);
             return File.Exists(System.IO.Path.Combine(p, "Application", "app.exe"))
                    || File.Exists(System.IO.Path.Combine(p, "RO", "Application", "app.exe"))
                    || System.IO.Path.GetFileName(p) == TitleId && Directory.Exists(System.IO.Path.Combine(p, "RO"));
@@ -85,12 +88,9 @@ public static class DumpScanner
     }
 
     /// <summary>The entry prefix of Application/ in a zip, or null when it holds no game.</summary>
-    private static string? ZipAppRoot(string zip)
-    {
-        using var z = ZipFile.OpenRead(zip);
-        return z.Entries.Select(e => e.FullName.Replace('\\', '/'))
+    private static string? ZipAppRoot(ZipArchive z) =>
+        z.Entries.Select(e => e.FullName.Replace('\\', '/'))
             .FirstOrDefault(n => n == "Application/app.exe" || n.EndsWith("/Application/app.exe"))?[..^"app.exe".Length];
-    }
 
     public static DumpCheck Check(string path, License? license, IProgress<(int, int, string)>? progress)
     {
@@ -214,8 +214,7 @@ public static class DumpScanner
         }
         using (z)
         {
-            var root = z.Entries.Select(e => e.FullName.Replace('\\', '/'))
-                .FirstOrDefault(n => n == "Application/app.exe" || n.EndsWith("/Application/app.exe"))?[..^"app.exe".Length];
+            var root = ZipAppRoot(z);
             if (root == null)
             {
                 Fail(c, "source.none", "There is no copy of the game in that zip.");
