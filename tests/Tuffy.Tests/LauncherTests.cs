@@ -124,9 +124,10 @@ public class LauncherTests
         var b = File.ReadAllBytes(lnk);
         Assert.Equal(0x4C, b[0]);
         Assert.Equal(new Guid("00021401-0000-0000-C000-000000000046"), new Guid(b.AsSpan(4, 16)));
-        var text = Encoding.Unicode.GetString(b);
-        Assert.Contains(@"C:\Games\Tuffy\TuffyLauncher.exe", Encoding.ASCII.GetString(b));
-        Assert.Contains("tuffy.ico", Encoding.Unicode.GetString(b.AsSpan(1)) + text);
+        // The target as the ANSI and the Unicode local path, the icon in the string data.
+        Assert.True(b.AsSpan().IndexOf(Encoding.ASCII.GetBytes(@"C:\Games\Tuffy\TuffyLauncher.exe" + "\0")) > 76);
+        Assert.True(b.AsSpan().IndexOf(Encoding.Unicode.GetBytes(@"C:\Games\Tuffy\TuffyLauncher.exe" + "\0")) > 76);
+        Assert.True(b.AsSpan().IndexOf(Encoding.Unicode.GetBytes(@"C:\Games\Tuffy\tuffy.ico")) > 76);
         Shortcuts.Remove(lnk);
         Assert.False(Shortcuts.Exists(lnk));
     }
