@@ -12,7 +12,13 @@ public class TuffyPcTests
         Programs.Run("TuffyPC", (copy == null ? Array.Empty<string>() : new[] { copy })
             .Concat(new[] { "--data", Paths.DataDir, "--fps", "0" }).Concat(args), env);
 
-    private static void Enhance(string json) => File.WriteAllText(Paths.ConfigPath, "{\"enhancements\": " + json + "}");
+    private static void WriteConfig(string json)
+    {
+        Directory.CreateDirectory(Paths.DataDir);
+        File.WriteAllText(Paths.ConfigPath, json);
+    }
+
+    private static void Enhance(string json) => WriteConfig("{\"enhancements\": " + json + "}");
 
     [Fact]
     public void PlaysTheRunAndSavesItsStats()
@@ -69,9 +75,7 @@ public class TuffyPcTests
         using var t = new TestDir();
         var copy = Programs.GameCopy(t);
         Assert.Contains("death flash alpha 0.80", Run(t, copy).Out);
-        Directory.CreateDirectory(Paths.DataDir);
-        File.WriteAllText(Paths.ConfigPath,
-            "{\"enhancements\": {\"reduce_flashing\": true, \"skip_logo\": true, \"show_timer\": true}, \"input\": {\"rumble\": 0.5}}");
+        WriteConfig("{\"enhancements\": {\"reduce_flashing\": true, \"skip_logo\": true, \"show_timer\": true}, \"input\": {\"rumble\": 0.5}}");
         var (code, log) = Run(t, copy);
         Assert.Equal(0, code);
         Assert.Contains("death flash alpha 0.30", log);
@@ -87,7 +91,6 @@ public class TuffyPcTests
     {
         using var t = new TestDir();
         var copy = Programs.GameCopy(t);
-        Directory.CreateDirectory(Paths.DataDir);
         Enhance("{\"invincible\": true}");
         var (code, log) = Run(t, copy);
         Assert.Equal(0, code);

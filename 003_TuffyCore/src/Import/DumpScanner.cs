@@ -225,9 +225,9 @@ public static class DumpScanner
                 .ToDictionary(e => e.FullName.Replace('\\', '/')[root.Length..]);
             Verify(c, files.Keys.ToList(), rel =>
             {
-                using var s = files[rel].Open();
-                s.CopyTo(Stream.Null);
-                return rel == "app.xml" ? new StreamReader(files[rel].Open()).ReadToEnd() : null;
+                using var s = new StreamReader(files[rel].Open());
+                var text = s.ReadToEnd();
+                return rel == "app.xml" ? text : null;
             }, progress);
         }
     }

@@ -55,13 +55,10 @@ public static class AppMain
         Graphics.SwapBuffers();
     }
 
-    public static void Log(string text) => Console.WriteLine($"game: frame {Frame0.Count}: {text}");
-
     /// <summary>The frames the game has drawn, by its own count.</summary>
-    public static class Frame0
-    {
-        public static int Count;
-    }
+    public static int Frames;
+
+    public static void Log(string text) => Console.WriteLine($"game: frame {Frames}: {text}");
 }
 
 public class SplashScreen : Scene
@@ -72,13 +69,13 @@ public class SplashScreen : Scene
     public override void Update(float dt)
     {
         splashTimer += dt;
-        AppMain.Frame0.Count++;
+        AppMain.Frames++;
     }
 }
 
 public class TitleScreen : Scene
 {
-    public override void Update(float dt) => AppMain.Frame0.Count++;
+    public override void Update(float dt) => AppMain.Frames++;
 }
 
 [Serializable] public class GameOptions { public bool musicOn = true, sfxOn = true; }
@@ -291,7 +288,7 @@ public class TuffLevel : Scene
 
     public override void Update(float dt)
     {
-        AppMain.Frame0.Count++;
+        AppMain.Frames++;
         var now = (float)clock.Elapsed.TotalSeconds;
         tuffy.levelTimer += now - lastTime;
         lastTime = now;
