@@ -28,8 +28,9 @@ public static class Dialogs
             // drained. A thrown dialog yields null.
             Pending.Enqueue(() => { Open = false; done(path); });
         });
-        // The COM file dialogs need an STA thread.
-        t.SetApartmentState(ApartmentState.STA);
+        // The COM file dialogs need an STA thread. Elsewhere there is none to ask for, and the
+        // dialog's own throw inside the thread yields null.
+        if (OperatingSystem.IsWindows()) t.SetApartmentState(ApartmentState.STA);
         t.IsBackground = true;
         t.Start();
     }

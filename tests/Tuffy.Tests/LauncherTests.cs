@@ -103,6 +103,16 @@ public class LauncherTests
     }
 
     [Fact]
+    public void SystemDialogThatCannotOpenLeavesTheLauncherRunning()
+    {
+        using var t = new TestDir();
+        ImportCopy(t);
+        // "export .json" on DATA → saves: without Windows' COM the dialog fails and yields null.
+        Shot(t, "export", new() { ["TUI_SCREEN"] = "tab.data.1", ["TUI_SCRIPT"] = "5:click@608,179", ["TUI_SHOT_FRAMES"] = "20" });
+        Assert.Contains(Log.Tail(Log.Newest("launcher"), 20), l => l.Contains("error: dialog: "));
+    }
+
+    [Fact]
     public void ScriptedChangeLandsInConfig()
     {
         using var t = new TestDir();
