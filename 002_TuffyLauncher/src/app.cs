@@ -394,6 +394,9 @@ namespace TuffyLauncher
             Dialog();
             DrawToast();
             DrawRunner();
+            // A Delete or T press that nothing took this frame ends with it, so it can't reset
+            // the next tab drawn.
+            defaultsRequested = contextRequested = false;
 
             // The fade runs for 0.8 s, with alpha going from 1 down to 0. At 0.4 s after fadeStart
             // the white is half transparent. The rectangle is the fixed 960x544 logical canvas.

@@ -1003,7 +1003,7 @@ namespace TuffyLauncher
                 ui.OnBack?.Invoke();
                 ui.Focus("m.view");
             }
-            if (input.Pressed(Act.Defaults))
+            if (DefaultsPressed())
             {
                 map.Fit(view);      // Y / Delete: the whole tower
             }
