@@ -43,7 +43,8 @@ static class GamePatcher
     {
         // InMemory reads the whole file up front, so the file on disk is not held open and is
         // never rewritten. The patched image is returned as bytes instead.
-        var reader = new ReaderParameters { InMemory = true, AssemblyResolver = Resolver(path) };
+        using DefaultAssemblyResolver resolver = Resolver(path);
+        var reader = new ReaderParameters { InMemory = true, AssemblyResolver = resolver };
         using AssemblyDefinition asm = AssemblyDefinition.ReadAssembly(path, reader);
         ModuleDefinition mod = asm.MainModule;
         int stripped = 0;
