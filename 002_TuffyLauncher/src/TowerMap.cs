@@ -594,7 +594,7 @@ public sealed class TowerMap : IDisposable
             {
                 // the dashed line is the path a flying cat patrols
                 float fx = SX(v, w.X + w.W / 2, zz, ccx), fy = SY(v, w.Y + w.H / 2, zz, ccy);
-                float tx = SX(v, p.Path.X + w.W / 2, zz, ccx), ty = SY(v, p.Path.Y + w.H / 2, zz, ccy);
+                float tx = SX(v, p.Path.X, zz, ccx), ty = SY(v, p.Path.Y + w.H / 2, zz, ccy);
                 float len = MathF.Sqrt((tx - fx) * (tx - fx) + (ty - fy) * (ty - fy));
                 // Dashes are 14 px at zoom 0.5 and above, shrinking with zoom to no less than 6
                 // px.

@@ -27,13 +27,13 @@ public static class UnusedContent
                 // the empty entry. GetNextHandle returns nil after the last string.
                 for (var h = MetadataTokens.UserStringHandle(1);
                     !h.IsNil; h = md.GetNextHandle(h))
-                    code.Add(md.GetUserString(h).Replace(Path.DirectorySeparatorChar, '/'));
+                    code.Add(md.GetUserString(h).Replace('\\', '/'));
             }
             catch { }
         // Level files and XML manifests are read whole.
         foreach (var file in Directory.GetFiles(appDir, "*.level", SearchOption.AllDirectories)
             .Concat(Directory.GetFiles(appDir, "*.xml", SearchOption.AllDirectories)))
-            code.Add(File.ReadAllText(file).Replace(Path.DirectorySeparatorChar, '/'));
+            code.Add(File.ReadAllText(file).Replace('\\', '/'));
 
         // Paths never contain a newline, so a match here can't run across two entries.
         var all = string.Join("\n", code);

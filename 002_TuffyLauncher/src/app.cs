@@ -1223,7 +1223,8 @@ namespace TuffyLauncher
                 {
                     return;
                 }
-                if (Directory.Exists(path))
+                // A folder that isn't there yet, such as logs/ before the first game log, is made.
+                if (!File.Exists(path) && !Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
                 }

@@ -440,6 +440,9 @@ namespace TuffyLauncher
                 {
                     capture = "pad:" + b;
                     captureUntil = now + 6;
+                    // Cleared so the held set of an earlier capture that timed out can't bind the
+                    // button that opened this one.
+                    padAtCaptureStart = null;
                 }
                 y += ui.RowH + 2;
             }

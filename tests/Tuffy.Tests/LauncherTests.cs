@@ -71,6 +71,12 @@ public class LauncherTests
             var px = Shot(t, s, new() { ["TUI_SCREEN"] = s, ["TUI_SHOT_FRAMES"] = "20" });
             Assert.True(Enumerable.Range(0, 960 * 544 / 16).Select(i => Rgb(px, i * 4 % 960, i * 4 / 960 * 4)).Distinct().Count() > 3, s + " is blank");
         }
+        // Zoomed in on the stand-in level's flying cat, which patrols up and down: its dashes stand
+        // in one column above it.
+        var map = Shot(t, "patrol", new() { ["TUI_SCREEN"] = "map.fit", ["TUI_SCRIPT"] = "3:move@456,303;5:wheel@11", ["TUI_SHOT_FRAMES"] = "40" });
+        var dashes = Enumerable.Range(0, 400 * 85).Select(i => (X: 300 + i % 400, Y: 250 + i / 400)).Where(p => Rgb(map, p.X, p.Y) >> 16 > 150).ToList();
+        Assert.NotEmpty(dashes);
+        Assert.InRange(dashes.Max(p => p.X) - dashes.Min(p => p.X), 0, 2);
     }
 
     [Fact]
@@ -122,6 +128,9 @@ public class LauncherTests
         Assert.Equal("borderless", cfg.Display.Mode);
         // The window size row is greyed out outside windowed mode: its change is refused.
         Assert.Equal(1.5, cfg.Display.WindowScale);
+        // A click on a slider's label, left of its bar, takes focus and leaves the volume alone.
+        Shot(t, "audio", new() { ["TUI_SCREEN"] = "tab.audio", ["TUI_SCRIPT"] = "5:click@110,171", ["TUI_SHOT_FRAMES"] = "20" });
+        Assert.Equal(1, Config.Load(Paths.ConfigPath).Audio.Music);
     }
 
     [Fact]

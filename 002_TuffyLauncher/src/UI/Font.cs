@@ -183,7 +183,8 @@ public sealed class Font
         if (string.IsNullOrEmpty(s)) return;
         var a = Get(size);
         // Every glyph is rasterised before the single Upload, so the whole string reaches the GPU
-        // in one transfer.
+        // in one transfer. A glyph that an atlas clear dropped partway through is rasterised and
+        // uploaded again as it is drawn.
         foreach (var r in s.EnumerateRunes()) GlyphOf(a, r.Value);
         Upload(a);
         // y is the top of the line. The baseline sits Ascent below it, and both are snapped to
@@ -191,7 +192,8 @@ public sealed class Font
         float pen = MathF.Round(x), baseline = MathF.Round(y) + a.Ascent;
         foreach (var r in s.EnumerateRunes())
         {
-            var gl = a.Glyphs[r.Value];
+            var gl = GlyphOf(a, r.Value);
+            Upload(a);
             if (gl.W > 0)
                 Gfx.Image(a.Tex, new Rect(pen + gl.X0, baseline + gl.Y0, gl.W, gl.H), gl.Src, c);
             pen += gl.Advance;

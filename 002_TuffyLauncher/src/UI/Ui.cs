@@ -397,8 +397,9 @@ public sealed class Ui
             consumedLR = true;
             v = System.Math.Clamp(v + (In.Pressed(Act.Left) ? -step : step), lo, hi);
         }
-        // Dragging works while the button is held over the bar, with 4 px of slack on each side.
-        if (clicked || In.MouseDown && f && new Rect(x - 4, row.Y, n * 24 + 8, row.H).Contains(In.MouseX, In.MouseY))
+        // A click or a drag sets the value only over the bar, with 4 px of slack on each side; a
+        // click on the label just takes focus.
+        if ((clicked || In.MouseDown && f) && new Rect(x - 4, row.Y, n * 24 + 8, row.H).Contains(In.MouseX, In.MouseY))
         {
             float t = System.Math.Clamp((In.MouseX - x) / (n * 24), 0f, 1f);
             // Mouse input snaps to whole steps counted from lo.
