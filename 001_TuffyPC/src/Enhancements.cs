@@ -162,7 +162,7 @@ internal static class Enhancements
         // A failure skips the remaining steps for this frame only; the hook runs again next frame.
         try
         {
-            var corgi = (object?)Corgi;
+            var corgi = Corgi;
             var scene = CurrentScene();
             // Tested on every frame until the splash scene is first seen.
             if (opt.SkipLogo && !splashSkipped && scene?.GetType().FullName == "Tuffy.SplashScreen")
@@ -191,10 +191,10 @@ internal static class Enhancements
                 {
                     // Every new bone, by count rather than position: one buzz each,
                     // not a run of buzzes while the corgi passes over one.
-                    var bones = Get(corgi, "bonesCollected") is uint b ? (int)b : 0;
+                    var bones = Get(corgi, "bonesCollected") is uint b ? b : 0;
                     // Any rise in the count, however large, gives a single buzz that frame.
-                    if ((uint)bones > lastBones) PsmPc.InputState.Rumble(0.4f, 80);
-                    lastBones = (uint)bones;
+                    if (bones > lastBones) PsmPc.InputState.Rumble(0.4f, 80);
+                    lastBones = bones;
                     // Only on the alive-to-dead edge, so each death buzzes once.
                     if (dead && !wasDead) PsmPc.InputState.Rumble(1f, 450);
                 }

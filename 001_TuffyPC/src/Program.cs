@@ -39,7 +39,7 @@ static class Program
 
         string? gamePath = null, configPath = null;
         double? scale = null;
-        bool? windowed = null;
+        bool? fullscreen = null;
         int? preview = null;
         bool fixedStep = false;
 
@@ -57,8 +57,8 @@ static class Program
                     case "--verbose": Platform.Verbose = true; break;
                     case "--config": configPath = Path.GetFullPath(Next()); break;
                     case "--data": Paths.DataDir = Next(); break;
-                    case "--windowed": windowed = false; break;
-                    case "--fullscreen": windowed = true; break;
+                    case "--windowed": fullscreen = false; break;
+                    case "--fullscreen": fullscreen = true; break;
                     case "--preview": preview = int.Parse(Next(), CultureInfo.InvariantCulture); break;
                     case "--fixed-step": fixedStep = true; break;
                     case "--ending":
@@ -89,8 +89,8 @@ static class Program
         // Command-line overrides are applied on top of the loaded file and before Normalize.
         if (cfg.LoadError is { } cfgErr) { Log.Error("config error: " + cfgErr); return 3; }
         if (scale != null) cfg.Display.WindowScale = scale.Value;
-        if (windowed != null)
-            cfg.Display.Mode = windowed.Value ? (cfg.Display.Mode == "windowed" ? "borderless" : cfg.Display.Mode) : "windowed";
+        if (fullscreen != null)
+            cfg.Display.Mode = fullscreen.Value ? (cfg.Display.Mode == "windowed" ? "borderless" : cfg.Display.Mode) : "windowed";
         cfg.Normalize();
 
         // An explicit path wins. Otherwise the configured game folder is used if it holds the
