@@ -559,20 +559,20 @@ public sealed class TowerMap : IDisposable
         // then the background art, tiled across the width of the view
         if (sky.Valid)
         {
-            float tw = 1024 * zz, th = 1280 * zz;           // bg3, screen size at this zoom
-            if (th > 1.5f)
+            float tw = 1280 * zz, th = 1024 * zz;           // bg3, screen size at this zoom
+            if (tw > 1.5f)
             {
-                for (float x = TileStart(v, SX(v, 0, zz, ccx), th); x < v.Right; x += th)
-                    Gfx.Image(sky, new Rect(x, SY(v, 700, zz, ccy), th + 0.5f, tw));
+                for (float x = TileStart(v, SX(v, 0, zz, ccx), tw); x < v.Right; x += tw)
+                    Gfx.Image(sky, new Rect(x, SY(v, 700, zz, ccy), tw + 0.5f, th));
                 // the city skyline: the same tiling, shifted by half a tile
                 if (skyline.Valid)
                 {
                     float bw = 1280 * zz;                  // screen size at this zoom
                     for (float x = TileStart(v, SX(v, -640, zz, ccx), bw); x < v.Right; x += bw)
-                        Gfx.Image(skyline, new Rect(x, SY(v, 1100, zz, ccy), bw + 0.5f, tw));
+                        Gfx.Image(skyline, new Rect(x, SY(v, 1100, zz, ccy), bw + 0.5f, th));
                 }
             }
-            else Gfx.Fill(new Rect(v.X, SY(v, 700, zz, ccy), v.W, tw), Color.Hex(0x8FCBF6, 1));
+            else Gfx.Fill(new Rect(v.X, SY(v, 700, zz, ccy), v.W, th), Color.Hex(0x8FCBF6, 1));
         }
 
         // the level, back to front: block art, then enemies and bones. Clipped to the
@@ -672,7 +672,7 @@ public sealed class TowerMap : IDisposable
             if (!major && z * Block * 10 < 8) continue;
             var tick = new Rect(v.X, y, major ? 14 : 7, major ? 2 : 1);
             Gfx.Fill(tick, Color.White.WithAlpha(major ? 0.8f : 0.45f));
-            if (major) ui.Label(((int)b).ToString(CultureInfo.InvariantCulture), v.X + 18, y - 10, 
+            if (major) ui.Label(b.ToString(CultureInfo.InvariantCulture), v.X + 18, y - 10, 
                                ui.S, Color.White, Align.Left, shadow: true);
         }
     }
