@@ -412,13 +412,13 @@ namespace TuffyLauncher
         {
             // The full-size map only stays open on tab 4 (Game). Any other tab clears mapFull, so
             // returning to GAME shows the normal page.
-            if (mapFull && map != null && tab == 4)
+            if (mapFull && map != null && tab == (int)Tab.Game)
             {
                 MapFullFrame();
                 return;
             }
             mapFull = false;
-            if (tab == 0)
+            if (tab == (int)Tab.Home)
             {
                 // Home is full-bleed: the launcher is the title screen
                 theme.TitleBackground(new Rect(0, 0, 960, 544));
@@ -431,14 +431,13 @@ namespace TuffyLauncher
 
             // The content area spans x 14..946 and y 96..464. Footer and prompts sit below it.
             var content = new Rect(14, 96, 932, 368);
-            if (tab != 0)
+            if (tab != (int)Tab.Home)
             {
                 theme.Panel(content);
             }
             var pad = content.Inset(20, 18).Offset(0, 6);
 
-            // The int tab is cast to Tab, so the Tab enum order must match TabNames and the tab
-            // indices used elsewhere (4 = Game, 6 = Data).
+            // The int tab is cast to Tab, so the Tab enum order must match TabNames.
             switch ((Tab)tab)
             {
                 case Tab.Home:
@@ -466,7 +465,7 @@ namespace TuffyLauncher
                     TabAbout(pad);
                     break;
             }
-            if (tab != 0)
+            if (tab != (int)Tab.Home)
             {
                 Footer();
             }
@@ -478,15 +477,15 @@ namespace TuffyLauncher
             }
             // Back returns to HOME, except while a binding is being captured or anything modal is
             // open.
-            if (!ui.ModalOpen && !browser.Active && dlg == Dlg.None && capture == null && ui.Back() && tab != 0)
+            if (!ui.ModalOpen && !browser.Active && dlg == Dlg.None && capture == null && ui.Back() && tab != (int)Tab.Home)
             {
-                tab = 0;
+                tab = (int)Tab.Home;
             }
         }
 
         private void Header()
         {
-            var home = tab == 0;      // translucent band over the title screen's artwork
+            var home = tab == (int)Tab.Home;      // translucent band over the title screen's artwork
             if (home)
             {
                 Gfx.Fill(new Rect(0, 0, 960, 56), Pal.Band.WithAlpha(0.72f));
@@ -547,7 +546,7 @@ namespace TuffyLauncher
             };
             // Only DISPLAY, AUDIO, CONTROLS and GAME react to the defaults action, so the prompt
             // is shown only there.
-            if (tab is >= 1 and <= 4)
+            if (tab is >= (int)Tab.Display and <= (int)Tab.Game)
             {
                 prompts.Add((Act.Defaults, "defaults"));
             }
@@ -823,7 +822,7 @@ namespace TuffyLauncher
             }
             // Only the first dropped path is used.
             var p = files[0];
-            if (screen == Screen.Wizard || tab == 6)
+            if (screen == Screen.Wizard || tab == (int)Tab.Data)
             {
                 // In the wizard or on DATA, .json and .dat files are treated as saves. Anything
                 // else is treated as a game source and goes straight to the check step.
@@ -1169,7 +1168,7 @@ namespace TuffyLauncher
                         dlg = Dlg.None;
                         cfg.Launcher.PhotosensitivityAcknowledged = true;
                         Changed();
-                        tab = 4;               // GAME / options
+                        tab = (int)Tab.Game;
                     }
                     break;
                 case Dlg.Info:
@@ -1277,8 +1276,7 @@ namespace TuffyLauncher
         }
 
         /// <summary>
-        /// The order must match TabNames, and the int tab indices used elsewhere depend on it (0 =
-        /// Home, 4 = Game, 6 = Data).
+        /// The order must match TabNames, whose index the int tab holds.
         /// </summary>
         private enum Tab
         {
