@@ -74,7 +74,7 @@ public sealed class FileBrowser
         if (!Active) return;
         var r = new Rect(110, 40, 740, 464);
         // Dims the whole 960x544 screen behind the panel.
-        Gfx.Fill(new Rect(0, 0, 960, 544), Color.Black.WithAlpha(0.6f));
+        Gfx.Fill(new Rect(0, 0, Gfx.CanvasW, Gfx.CanvasH), Color.Black.WithAlpha(0.6f));
         ui.T.Panel(r, 0.97f);
         ui.Label(title, r.X + 20, r.Y + 16, ui.S, Pal.PinkLight);
         ui.Label(dir ?? "This PC", r.X + 20, r.Y + 44, ui.S, Pal.TextSoft);

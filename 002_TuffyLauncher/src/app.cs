@@ -402,7 +402,7 @@ namespace TuffyLauncher
             // the white is half transparent. The rectangle is the fixed 960x544 logical canvas.
             if (now - fadeStart < 0.8)
             {
-                Gfx.Fill(new Rect(0, 0, 960, 544), Color.White.WithAlpha((float)(1 - (now - fadeStart) / 0.8)));
+                Gfx.Fill(new Rect(0, 0, Gfx.CanvasW, Gfx.CanvasH), Color.White.WithAlpha((float)(1 - (now - fadeStart) / 0.8)));
             }
         }
 
@@ -421,11 +421,11 @@ namespace TuffyLauncher
             if (tab == (int)Tab.Home)
             {
                 // Home is full-bleed: the launcher is the title screen
-                theme.TitleBackground(new Rect(0, 0, 960, 544));
+                theme.TitleBackground(new Rect(0, 0, Gfx.CanvasW, Gfx.CanvasH));
             }
             else
             {
-                theme.PageBackground(new Rect(0, 0, 960, 544), now);
+                theme.PageBackground(new Rect(0, 0, Gfx.CanvasW, Gfx.CanvasH), now);
             }
             Header();
 
@@ -488,7 +488,7 @@ namespace TuffyLauncher
             var home = tab == (int)Tab.Home;      // translucent band over the title screen's artwork
             if (home)
             {
-                Gfx.Fill(new Rect(0, 0, 960, 56), Pal.Band.WithAlpha(0.72f));
+                Gfx.Fill(new Rect(0, 0, Gfx.CanvasW, 56), Pal.Band.WithAlpha(0.72f));
             }
             else if (theme.Logo != null)
             {
@@ -588,11 +588,11 @@ namespace TuffyLauncher
             const float k = 0.45f;
             // x moves linearly from -60 to 1020 over 9 s, entering and leaving off-screen. At 4.5
             // s it is at 480.
-            var x = -60 + (float)(t / 9) * (960 + 120);
+            var x = -60 + (float)(t / 9) * (Gfx.CanvasW + 120);
             var jump = (float)(now - runnerJumpT);
             // The sprite is 136px tall and drawn at scale 0.45 (about 61px), so this puts its feet
             // 2px below the canvas bottom.
-            var y = 544 - 136 * k + 2;
+            var y = Gfx.CanvasH - 136 * k + 2;
             // Run cycle: frames 8–14 at 14 frames per second.
             var frame = 8 + (int)(now * 14) % 7;
             if (jump is >= 0f and < 0.6f)
@@ -644,7 +644,7 @@ namespace TuffyLauncher
             var h = ui.TextHeight(toast, ui.S, w - 40);
             var box = Math.Max(34, h + 12);
             // Centered horizontally, with the box bottom at y 466, just above the footer.
-            var r = new Rect((960 - w) / 2, 466 - box, w, box);
+            var r = new Rect((Gfx.CanvasW - w) / 2, 466 - box, w, box);
             Gfx.Fill(r, (toastError ? Pal.Red : Pal.Band).WithAlpha(0.95f));
             Gfx.Frame(r, 2, toastError ? Color.White : Pal.Floor1);
             ui.TextBlock(new Rect(r.X + 20, r.Y + (box - h) / 2f + 2, w - 40, h), toast, ui.S, Color.White,
@@ -1244,7 +1244,7 @@ namespace TuffyLauncher
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             // The canvas is always 960x544, regardless of window size. The folder is created so a
             // shot path in a new directory still works.
-            File.WriteAllBytes(path, Png.Encode(px, 960, 544));
+            File.WriteAllBytes(path, Png.Encode(px, Gfx.CanvasW, Gfx.CanvasH));
         }
 
         /// <summary>

@@ -994,7 +994,7 @@ namespace TuffyLauncher
         }
 
         // the full-size map fills the screen above the prompts band
-        private static readonly Rect MapFullView = new Rect(0, 0, 960, 506);
+        private static readonly Rect MapFullView = new Rect(0, 0, Gfx.CanvasW, 506);
 
         private void MapFullFrame()
         {
@@ -1030,8 +1030,8 @@ namespace TuffyLauncher
             {
                 map.Draw(ui, view, input, now, true, full: true);
                 // the prompts band under the map
-                Gfx.Fill(new Rect(0, view.Bottom, 960, 544 - view.Bottom), Pal.Band);
-                Gfx.Fill(new Rect(0, view.Bottom, 960, 2), Pal.Pink);
+                Gfx.Fill(new Rect(0, view.Bottom, Gfx.CanvasW, Gfx.CanvasH - view.Bottom), Pal.Band);
+                Gfx.Fill(new Rect(0, view.Bottom, Gfx.CanvasW, 2), Pal.Pink);
                 ui.Prompts(14, view.Bottom + 8, new List<(Act, string)>
                 {
                     (Act.Back, "done"), (Act.TabPrev, ""), (Act.TabNext, "zoom"),

@@ -251,7 +251,7 @@ namespace TuffyLauncher
 
         private void WizardFrame()
         {
-            theme.PageBackground(new Rect(0, 0, 960, 544), now);
+            theme.PageBackground(new Rect(0, 0, Gfx.CanvasW, Gfx.CanvasH), now);
             if (!theme.Real)
             {
                 DrawFallbackClouds();

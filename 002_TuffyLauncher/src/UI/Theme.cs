@@ -244,12 +244,12 @@ public sealed class Theme : IDisposable
     {
         // The title art always fills the fixed 960x600 canvas, whatever r is.
         if (Title != null)
-            Gfx.Image(Title, new Rect(0, 0, 960, 600));
+            Gfx.Image(Title, new Rect(0, 0, Gfx.CanvasW, 600));
         else
         {
-            Gfx.VGradient(new Rect(0, 0, 960, 400), Pal.SkyDeep, Pal.SkyLight);
-            Gfx.Fill(new Rect(0, 400, 960, 18), Pal.Floor2);
-            Gfx.Fill(new Rect(0, 418, 960, 126), Pal.Band);
+            Gfx.VGradient(new Rect(0, 0, Gfx.CanvasW, 400), Pal.SkyDeep, Pal.SkyLight);
+            Gfx.Fill(new Rect(0, 400, Gfx.CanvasW, 18), Pal.Floor2);
+            Gfx.Fill(new Rect(0, 418, Gfx.CanvasW, 126), Pal.Band);
         }
     }
 

@@ -623,12 +623,12 @@ public sealed class Ui
         // The flag is on only during this call, so the dialog's buttons register as modal items.
         inModal = true;
         // The layout assumes a fixed 960×544 screen.
-        Gfx.Fill(new Rect(0, 0, 960, 544), Color.Black.WithAlpha(0.55f));
+        Gfx.Fill(new Rect(0, 0, Gfx.CanvasW, Gfx.CanvasH), Color.Black.WithAlpha(0.55f));
         float w = 620;
         float th = TextHeight(text, S, w - 48);
         float h = 70 + th + 70;
         // The box top stays at least 20 px from the screen edge when the text is tall.
-        var box = new Rect((960 - w) / 2, System.Math.Max(20, (544 - h) / 2), w, h);
+        var box = new Rect((Gfx.CanvasW - w) / 2, System.Math.Max(20, (Gfx.CanvasH - h) / 2), w, h);
         T.Panel(box, 0.97f);
         Label(title, box.X + 24, box.Y + 18, S, titleColor ?? Pal.PinkLight);
         TextBlock(new Rect(box.X + 24, box.Y + 50, w - 48, th), text, S, Color.White);
