@@ -750,9 +750,9 @@ namespace TuffyLauncher
             // a Vita-like diagram: d-pad left, buttons right
             var gx = c.X + 150;
             var gy = c.Y + 120;
-            void Btn(string z, float x, float yy, string label)
+            void Btn(string button, float x, float yy, string label)
             {
-                var on = lit.Contains(z);
+                var on = lit.Contains(button);
                 Gfx.Disc(x, yy, 22, on ? Pal.Pink : Pal.Band);
                 Gfx.Disc(x, yy, 19, on ? Pal.PinkLight : Color.Hex(0x4a3f52));
                 ui.Label(label, x - 30, yy - 10, ui.S, Color.White, Align.Center, 60);
@@ -775,8 +775,8 @@ namespace TuffyLauncher
             var turn = lit.Overlaps(new[] { "l", "left", "right", "up", "down" });
             // Jump frame 16 while any jump button is lit, otherwise the run cycle, frames 8–14.
             // Any turn input mirrors the sprite.
-            var tux = jump ? 16 : (8 + (int)(now * 14) % 7);
-            theme.Tuffy(tux, c.CX - 56, c.Y + 30 - (jump ? 30 : 0), 1, turn);
+            var frame = jump ? 16 : (8 + (int)(now * 14) % 7);
+            theme.Tuffy(frame, c.CX - 56, c.Y + 30 - (jump ? 30 : 0), 1, turn);
 
             ui.Label(input.LastKey is { } lk ? "last key: " + KeyName(lk) : "",
                 c.X, c.Bottom - 30, ui.S, Pal.TextSoft, Align.Left);
@@ -784,7 +784,7 @@ namespace TuffyLauncher
 
         // ---------------- Game ----------------
 
-        private static readonly string[] PresetsE = { "original", "recommended", "custom" };
+        private static readonly string[] EnhancementPresets = { "original", "recommended", "custom" };
 
         private static readonly string[] GamePages = { "options", "extras", "tower map" };
 
@@ -829,11 +829,11 @@ namespace TuffyLauncher
             const float gap = 4;
 
             // An unknown preset in the config is shown as "original" until changed.
-            var preset = Math.Max(0, Array.IndexOf(PresetsE, e.Preset));
-            if (ui.Selector("e.preset", new Rect(x, y, w, row), "preset", PresetsE, ref preset,
+            var preset = Math.Max(0, Array.IndexOf(EnhancementPresets, e.Preset));
+            if (ui.Selector("e.preset", new Rect(x, y, w, row), "preset", EnhancementPresets, ref preset,
                     "Original: exactly as on the Vita. Recommended: reduce flashing + skip the logo."))
             {
-                e.ApplyPreset(PresetsE[preset]);
+                e.ApplyPreset(EnhancementPresets[preset]);
                 Changed();
             }
             y += row + 10;
@@ -978,11 +978,11 @@ namespace TuffyLauncher
             map ??= TowerMap.Load(Paths.ApplicationDir(gameDir));
             var view = c;
             // the pad can pan/zoom the map too; OK opens the full-size view
-            var ki = map.Input(view, input, now, false);
+            var clicked = map.Input(view, input, now, false);
             var focused = ui.Area("m.view", view, "The whole tower. Drag to move, wheel to zoom; click or Enter for the full view.");
             // A map that failed to load can't be opened full size. The Ok press is consumed so it
             // doesn't also reach other controls.
-            if (map.Error == null && (ki || (focused && input.Pressed(Act.Ok))))
+            if (map.Error == null && (clicked || (focused && input.Pressed(Act.Ok))))
             {
                 input.Consume(Act.Ok);
                 mapFull = true;
@@ -1026,7 +1026,7 @@ namespace TuffyLauncher
             {
                 Play();
             }
-            void Em()
+            void DrawFullMap()
             {
                 map.Draw(ui, view, input, now, true, full: true);
                 // the prompts band under the map
@@ -1039,8 +1039,8 @@ namespace TuffyLauncher
                 });
                 ui.Label("drag / wheel / arrows", 716, view.Bottom + 9, ui.S, Pal.TextDim, Align.Right, 230);
             }
-            Em();
-            MapNative(Em);
+            DrawFullMap();
+            MapNative(DrawFullMap);
         }
 
         private void GameExtras(Rect c)
@@ -1198,7 +1198,7 @@ namespace TuffyLauncher
             {
                 Shortcuts.WriteIcoFromPng(File.ReadAllBytes(png), 256, ico);
             }
-            Shortcuts.Create(lnk, target, toGame ? "" : "", Paths.ExeDir,
+            Shortcuts.Create(lnk, target, "", Paths.ExeDir,
                 File.Exists(ico) ? ico : target, "Tuffy the Corgi and the Tower of Bones (unofficial PC port)");
         }
 

@@ -832,12 +832,12 @@ namespace TuffyLauncher
                 case "tab":
                     screen = Screen.Main;
                     tab = Math.Max(0, Array.IndexOf(TabNames, parts.ElementAtOrDefault(1)));
-                    if (parts.Length > 2 && int.TryParse(parts[2], out var plane))
+                    if (parts.Length > 2 && int.TryParse(parts[2], out var page))
                     {
                         // The same page number is applied to all three paged tabs.
-                        ctlPage = plane;
-                        dataPage = plane;
-                        gamePage = plane;
+                        ctlPage = page;
+                        dataPage = page;
+                        gamePage = page;
                     }
                     break;
                 case "map":
