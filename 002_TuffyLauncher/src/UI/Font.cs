@@ -192,11 +192,11 @@ public sealed class Font
         float pen = MathF.Round(x), baseline = MathF.Round(y) + a.Ascent;
         foreach (var r in s.EnumerateRunes())
         {
-            var gl = GlyphOf(a, r.Value);
+            var g = GlyphOf(a, r.Value);
             Upload(a);
-            if (gl.W > 0)
-                Gfx.Image(a.Tex, new Rect(pen + gl.X0, baseline + gl.Y0, gl.W, gl.H), gl.Src, c);
-            pen += gl.Advance;
+            if (g.W > 0)
+                Gfx.Image(a.Tex, new Rect(pen + g.X0, baseline + g.Y0, g.W, g.H), g.Src, c);
+            pen += g.Advance;
         }
     }
 
